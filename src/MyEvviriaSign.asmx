@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="MyEvviriaSign.asmx.cs" Class="PrineRix.Service1" %>
