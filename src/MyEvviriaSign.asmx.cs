@@ -347,8 +347,8 @@ namespace PrineRix
         private void RSASignData(string srcData, string prvKey, out string signedData)
         {
             int signSize = 0;
-            byte[] bSrcData = System.Text.Encoding.UTF8.GetBytes(srcData);
-            byte[] bPrvKey = System.Text.Encoding.UTF8.GetBytes(prvKey);
+            byte[] bSrcData = System.Text.Encoding.UTF8.GetBytes(srcData + "\0");
+            byte[] bPrvKey = System.Text.Encoding.UTF8.GetBytes(prvKey + "\0");
             fnRSASign(bSrcData, bPrvKey, null, ref signSize);
             if (signSize == 0)
             {
