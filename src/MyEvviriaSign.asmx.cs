@@ -2749,13 +2749,14 @@ namespace PrineRix
         private ArrayList GetADGroupMembers(string groupEmail)
         {
             ArrayList allUsers = new ArrayList();
-            DirectorySearcher searcher = new DirectorySearcher();
+            DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry());
             try
             {
                 //Create a query string using the email address of the group
                 searcher.Filter = string.Format("(&(objectClass=group)(mail={0}))", groupEmail);
                 //Specify the property of the group that you want to extract
                 searcher.PropertiesToLoad.Add("member");
+                searcher.PropertiesToLoad.Add("cn");
                 //Run the query
                 SearchResult res = searcher.FindOne();
                 //If the query return some results
@@ -2770,7 +2771,7 @@ namespace PrineRix
                         string propString = membersCol[i].ToString();
                         string[] pros = propString.Split(new string[] { "CN=", "," }, StringSplitOptions.RemoveEmptyEntries);
                         //Create a new searcher
-                        DirectorySearcher temp = new DirectorySearcher();
+                        DirectorySearcher temp = new DirectorySearcher(new DirectoryEntry());
                         //Specify the name to look for
                         temp.Filter = string.Format("(&(objectClass=user)(cn={0}))", pros[0]);
                         //Specify the properties to extract
