@@ -3080,11 +3080,13 @@ namespace PrineRix
                     cmmSearchDoc.CommandTimeout = nTimeOut;
                     SqlDataReader drDoc = cmmSearchDoc.ExecuteReader();
                     int nIndex = -1;
+                    int nRow = -1;
                     while (drDoc.Read())
                     {
-                        nIndex++;
+                        nRow++;
                         if (strContentID.Equals(drDoc["ContentID"].ToString()))
                         {
+                            nIndex = nRow;
                             break;
                         }
                     }
