@@ -83,8 +83,7 @@ def rewrite(sql):
 
 
 def open_database(path, schema):
-    db = sqlite3.connect(path, detect_types=sqlite3.PARSE_DECLTYPES, isolation_level=None, timeout=30,
-                         check_same_thread=False)
+    db = sqlite3.connect(path, detect_types=sqlite3.PARSE_DECLTYPES, isolation_level=None, timeout=30)
     db.create_function("charindex", 2, charindex)
     db.create_function("sqlserver_convert", 2, sqlserver_convert)
     if schema is not None:
@@ -197,11 +196,10 @@ def read_parameter(reader):
     name = reader.text(2 * reader.unpack("<B"))
     reader.unpack("<B")  # status
     kind = reader.unpack("<B")
-    if kind in (0xE7, 0xEF, 0xA7, 0xAF):  # NVARCHAR, NCHAR, VARCHAR, CHAR
+    if kind == 0xE7:  # NVARCHAR
         max_length = reader.unpack("<H")
         reader.take(5)
-        wide = kind in (0xE7, 0xEF)
-        if max_length == 0xFFFF:  # PLP (MAX)
+        if max_length == 0xFFFF:  # NVARCHAR(MAX), sent as PLP chunks
             if reader.unpack("<Q") == 0xFFFFFFFFFFFFFFFF:
                 return name, None
             data = b""
@@ -215,29 +213,16 @@ def read_parameter(reader):
             if length == 0xFFFF:
                 return name, None
             data = reader.take(length)
-        return name, data.decode("utf-16-le" if wide else "latin-1")
-    if kind in (0x63, 0x23):  # NTEXT, TEXT
+        return name, data.decode("utf-16-le")
+    if kind == 0x63:  # NTEXT: a statement of over 4000 characters
         reader.unpack("<I")
         reader.take(5)
         length = reader.unpack("<I")
-        if length == 0xFFFFFFFF:
-            return name, None
-        return name, reader.take(length).decode("utf-16-le" if kind == 0x63 else "latin-1")
-    reader.unpack("<B")  # max length of the fixed-size nullable types
-    length = reader.unpack("<B")
-    data = reader.take(length)
-    if length == 0:
-        return name, None
+        return name, None if length == 0xFFFFFFFF else reader.take(length).decode("utf-16-le")
     if kind == 0x26:  # INTN
-        return name, int.from_bytes(data, "little", signed=True)
-    if kind == 0x68:  # BITN
-        return name, 1 if data[0] else 0
-    if kind == 0x6D:  # FLTN
-        return name, struct.unpack("<f" if length == 4 else "<d", data)[0]
-    if kind == 0x6F:  # DATETIMN
-        days, ticks = struct.unpack("<iI", data) if length == 8 else struct.unpack("<HH", data)
-        when = EPOCH + datetime.timedelta(days=days, seconds=ticks / 300 if length == 8 else ticks * 60)
-        return name, when.strftime("%Y-%m-%d %H:%M:%S.%f")[:-3]
+        reader.unpack("<B")
+        length = reader.unpack("<B")
+        return name, int.from_bytes(reader.take(length), "little", signed=True) if length else None
     raise ValueError("parameter type 0x%02X is not supported by the stand-in" % kind)
 
 

@@ -214,10 +214,10 @@ namespace ServiceTests
         [Fact]
         public void WrapperInfoIsSetWholeOrStatusOnly()
         {
-            string name = Unique("wrapper-") + ".pdf";
-            Assert.Equal("1", Call("SetWrapperInfo", ("OnlyStatus", "0"), ("Status", "1"), ("WrapperFileName", name), ("WrapperFileData", "JVBERi0=")).GetAttribute("Result"));
+            string name = Unique("wrapper-") + ".pdf", data = "JVBERi0" + new string('A', 6000);
+            Assert.Equal("1", Call("SetWrapperInfo", ("OnlyStatus", "0"), ("Status", "1"), ("WrapperFileName", name), ("WrapperFileData", data)).GetAttribute("Result"));
             XmlElement reply = Call("GetWrapperInfo");
-            Assert.Equal(("1", name, "JVBERi0="), (reply.GetAttribute("Status"), reply.GetAttribute("WrapperFileName"), reply.GetAttribute("WrapperFileData")));
+            Assert.Equal(("1", name, data), (reply.GetAttribute("Status"), reply.GetAttribute("WrapperFileName"), reply.GetAttribute("WrapperFileData")));
             Assert.Equal("1", Call("SetWrapperInfo", ("OnlyStatus", "1"), ("Status", "0"), ("WrapperFileName", ""), ("WrapperFileData", "")).GetAttribute("Result"));
             reply = Call("GetWrapperInfo");
             Assert.Equal(("0", name), (reply.GetAttribute("Status"), reply.GetAttribute("WrapperFileName")));
