@@ -95,30 +95,20 @@ namespace ServiceTests
             Assert.Equal("0", Call("GetDocIndex", ("ContentID", id), ("Type", "Revoked")).GetAttribute("Result"));
         }
 
-        [Fact]
-        public void OpenTimesAreCopiedPerUserThenDecreased()
+        [Theory]
+        [InlineData("Open", 5)]
+        [InlineData("Print", 3)]
+        public void TimesAreCopiedPerUserThenDecreased(string kind, int times)
         {
-            string id = SaveDoc(openTimes: 5);
+            string id = SaveDoc(printTimes: 3, openTimes: 5), get = $"GetDoc{kind}Times", decrease = $"Decrease{kind}Times";
             var user = ("UserEmail", Unique("reader-") + "@example.com");
-            XmlElement reply = Call("GetDocOpenTimes", ("ContentID", id), user);
+            XmlElement reply = Call(get, ("ContentID", id), user);
             AssertSuccess(reply);
-            Assert.Equal("5", reply.GetAttribute("DocOpenTimes"));
-            AssertSuccess(Call("DecreaseOpenTimes", ("ContentID", id), user));
-            AssertSuccess(Call("DecreaseOpenTimes", ("ContentID", id), user));
-            Assert.Equal("3", Call("GetDocOpenTimes", ("ContentID", id), user).GetAttribute("DocOpenTimes"));
-            Assert.Equal("5", Call("GetDocOpenTimes", ("ContentID", id), ("UserEmail", "other-" + user.Item2)).GetAttribute("DocOpenTimes"));
-        }
-
-        [Fact]
-        public void PrintTimesAreCopiedPerUserThenDecreased()
-        {
-            string id = SaveDoc(printTimes: 3);
-            var user = ("UserEmail", Unique("printer-") + "@example.com");
-            XmlElement reply = Call("GetDocPrintTimes", ("ContentID", id), user);
-            AssertSuccess(reply);
-            Assert.Equal("3", reply.GetAttribute("DocPrintTimes"));
-            AssertSuccess(Call("DecreasePrintTimes", ("ContentID", id), user));
-            Assert.Equal("2", Call("GetDocPrintTimes", ("ContentID", id), user).GetAttribute("DocPrintTimes"));
+            Assert.Equal(times.ToString(), reply.GetAttribute($"Doc{kind}Times"));
+            AssertSuccess(Call(decrease, ("ContentID", id), user));
+            AssertSuccess(Call(decrease, ("ContentID", id), user));
+            Assert.Equal((times - 2).ToString(), Call(get, ("ContentID", id), user).GetAttribute($"Doc{kind}Times"));
+            Assert.Equal(times.ToString(), Call(get, ("ContentID", id), ("UserEmail", "other-" + user.Item2)).GetAttribute($"Doc{kind}Times"));
         }
     }
 
