@@ -36,7 +36,7 @@ def parse_datetime(text):
 
 
 def sqlserver_convert(value, style):
-    """CONVERT(nvarchar(n), value, style) for the date styles 101 (mm/dd/yyyy) and 108 (hh:mi:ss)."""
+    """CONVERT(nvarchar(n), value, style) for the date styles 101 (mm/dd/yyyy), 108 (hh:mi:ss) and 120."""
     when = parse_datetime(value) if value is not None else None
     if when is None:
         return None if value is None else str(value)
@@ -89,6 +89,11 @@ def open_database(path, schema):
     if schema is not None:
         with open(schema, encoding="utf-8") as script:
             db.executescript(rewrite(script.read()))
+        # SQL Server stores the text given for a datetime column as a date; here it is kept as sortable text
+        for table, column in db.execute("SELECT m.name, c.name FROM sqlite_master m, pragma_table_info(m.name) c "
+                                        "WHERE m.type = 'table' AND upper(c.type) = 'DATETIME'").fetchall():
+            db.execute('CREATE TRIGGER "{0}_{1}" AFTER INSERT ON "{0}" BEGIN UPDATE "{0}" SET "{1}" = '
+                       'sqlserver_convert(NEW."{1}", 120) WHERE rowid = NEW.rowid; END'.format(table, column))
     return db
 
 

@@ -277,9 +277,9 @@ namespace ServiceTests
             int count = LogCount();
             string user = Unique("user-");
             var random = new Random();
-            var time = new DateTime(2100 + random.Next(800), 1 + random.Next(12), 1 + random.Next(28), random.Next(24), random.Next(60), random.Next(59));
-            Log(user, "Printed", "3", time.ToString("yyyy-MM-dd HH:mm:ss"));
-            Log(user, "Opened", "7", time.AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss"));
+            var time = new DateTime(2100 + random.Next(800), 12, 31, 23, 59, 59);
+            Log(user, "Printed", "3", time.ToString("MM/dd/yyyy HH:mm:ss"));
+            Log(user, "Opened", "7", time.AddSeconds(1).ToString("MM/dd/yyyy HH:mm:ss"));
             Assert.Equal(count + 2, LogCount());
 
             XmlElement[] Entries(XmlElement reply) => reply.SelectNodes("LogInfo").Cast<XmlElement>().ToArray();
@@ -295,9 +295,13 @@ namespace ServiceTests
             Assert.Equal("2", byUser.GetAttribute("Count"));
             Assert.Equal(new[] { "Printed", "Opened" }, Entries(byUser).Select(e => e.GetAttribute("Action")));
 
-            XmlElement byDate = GetLog("SQL_search_by_key_one_page", "1", "1", "DateTime", time.ToString("MM/dd/yyyy"));
-            Assert.Equal("2", byDate.GetAttribute("Count"));
-            Assert.Equal(new[] { "Opened" }, Entries(byDate).Select(e => e.GetAttribute("Action")));
+            XmlElement userPage = GetLog("SQL_search_by_key_one_page", "1", "1", "User", user);
+            Assert.Equal("2", userPage.GetAttribute("Count"));
+            Assert.Equal(new[] { "Opened" }, Entries(userPage).Select(e => e.GetAttribute("Action")));
+
+            XmlElement byDate = GetLog("SQL_search_by_key_one_page", "1", "0", "DateTime", time.ToString("MM/dd/yyyy HH:mm"));
+            Assert.Equal("1", byDate.GetAttribute("Count"));
+            Assert.Equal(new[] { "Printed" }, Entries(byDate).Select(e => e.GetAttribute("Action")));
         }
     }
 
