@@ -848,7 +848,8 @@ namespace PrineRix
             }
             else
             {
-                 conn = new SqlConnection(strConnString);
+                 // The caller names no database server: the log goes to the configured one.
+                 conn = new SqlConnection(connStr);
             }
 
             bool bIP = false;
@@ -885,6 +886,7 @@ namespace PrineRix
             }
             catch (Exception e)
             {
+                conn.Dispose();
                 strError = e.Message;
                 attrResps["Result"].Value = "0";
                 attrResps["ErrorDes"].Value = strError;
@@ -1897,8 +1899,9 @@ namespace PrineRix
             {
                 strError = "The xml Method attribute is not match this interface.";
                 attrResps.Remove(attrResps["ContentID"]);
-                attrResps["Result"].Value = ErrorCode.errorInvalidMethod;
+                attrResps["Result"].Value = "0";
                 attrResps["ErrorDes"].Value = strError;
+                attrResps["ErrorCode"].Value = ErrorCode.errorInvalidMethod;
                 return DataProcess(resDoc.InnerXml);
             }
             string strContentID = Request.Attributes["ContentID"].Value;
@@ -2272,7 +2275,7 @@ namespace PrineRix
             catch (Exception e)
             {
                 strError = e.Message;
-                attrResps["Result"].Value = "the xml you input is invalid";
+                attrResps["Result"].Value = "0";
                 attrResps["ErrorDes"].Value = strError;
                 attrResps["ErrorCode"].Value = ErrorCode.errorInvalidXML;
                 return DataProcess(resDoc.InnerXml);
@@ -2440,7 +2443,7 @@ namespace PrineRix
             catch (Exception e)
             {
                 strError = e.Message;
-                attrResps["Result"].Value = "the xml you input is invalid";
+                attrResps["Result"].Value = "0";
                 attrResps["ErrorDes"].Value = strError;
                 attrResps["ErrorCode"].Value = ErrorCode.errorInvalidXML;
                 return DataProcess(resDoc.InnerXml);
@@ -2778,6 +2781,9 @@ namespace PrineRix
                         temp.PropertiesToLoad.Add("mail");
                         //Execute the search
                         SearchResult result = temp.FindOne();
+                        //A member that is no user, or has no mail, has no address to revoke
+                        if (result == null || !result.Properties.Contains("mail"))
+                            continue;
                         //Extract the email address(s) from the search
                         string mem = result.Properties["mail"][0].ToString();
                         //Add to the list of email address
@@ -2786,10 +2792,10 @@ namespace PrineRix
                 }
                 return allUsers;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string strErro = e.Message;
-                return allUsers;
+                //A failed lookup is the caller's error to report, not a shorter list of members
+                throw;
             }
         }
         /// <summary>
@@ -3099,7 +3105,7 @@ namespace PrineRix
                     {
                         strError = "This document information is not exist in webservice database.";
                         attrResps["Result"].Value = "0";
-                        attrResps["ErrorCode"].Value = ErrorCode.errorInvalidMethod;
+                        attrResps["ErrorCode"].Value = ErrorCode.errorDocNotExist;
                     }
                     else
                     {

@@ -82,6 +82,7 @@ namespace ServiceTests
         {
             int revoked = Count("Revoked");
             string id = SaveDoc();
+            Assert.Equal("-1", Call("GetDocIndex", ("ContentID", Unique("missing-")), ("Type", "All")).GetAttribute("DocIndex"));
             Assert.Equal("0", Call("IsContentRevoked", ("ContentID", id)).GetAttribute("Revoked"));
             Revoke(id, "1");
             XmlElement reply = Call("IsContentRevoked", ("ContentID", id));
@@ -264,9 +265,9 @@ namespace ServiceTests
         private static XmlElement GetLog(string type, string onePageCount = "0", string startPos = "0", string searchKey = "", string searchInfo = "") =>
             Call("GetLogInfo", ("Type", type), ("OnePageCount", onePageCount), ("StartPos", startPos), ("SearchKey", searchKey), ("SearchInfo", searchInfo));
 
-        private static void Log(string user, string action, string copies, string time)
+        private static void Log(string user, string action, string copies, string time, string connectionInfo = "")
         {
-            XmlElement reply = Call("LogUserOperation", ("ConnectionInfo", ""), ("User", user), ("IP", "127.0.0.1"), ("Action", action),
+            XmlElement reply = Call("LogUserOperation", ("ConnectionInfo", connectionInfo), ("User", user), ("IP", "127.0.0.1"), ("Action", action),
                 ("FileName", "a.pdf"), ("PrinterName", "printer"), ("PrintRange", "1-2"), ("Copies", copies), ("Datetime", time), ("Result", "ok"));
             Assert.True(reply.GetAttribute("ErrorCode") == "0", reply.OuterXml);
         }
@@ -279,7 +280,7 @@ namespace ServiceTests
             var random = new Random();
             var time = new DateTime(2100 + random.Next(800), 12, 31, 23, 59, 59);
             Log(user, "Printed", "3", time.ToString("MM/dd/yyyy HH:mm:ss"));
-            Log(user, "Opened", "7", time.AddSeconds(1).ToString("MM/dd/yyyy HH:mm:ss"));
+            Log(user, "Opened", "7", time.AddSeconds(1).ToString("MM/dd/yyyy HH:mm:ss"), "Data Source=127.0.0.1,1;Connect Timeout=2");
             Assert.Equal(count + 2, LogCount());
 
             XmlElement[] Entries(XmlElement reply) => reply.SelectNodes("LogInfo").Cast<XmlElement>().ToArray();
