@@ -91,14 +91,14 @@ namespace PrineRix
             private string strCreator;
             private string strFileName;
             private string strCreateDate;
-            private int strPrintTimes;
-            private int strOpenTimes;
-            private int strRevocationFlag;
-            private int strIsRevocation;
+            private int nPrintTimes;
+            private int nOpenTimes;
+            private int nRevocationFlag;
+            private int nIsRevocation;
             /// <summary>
             /// Content ID
             /// </summary>
-            public string StrContentID
+            public string ContentID
             {
                 get
                 {
@@ -112,7 +112,7 @@ namespace PrineRix
             /// <summary>
             /// The template name.
             /// </summary>
-            public string StrTemplateName
+            public string TemplateName
             {
                 get
                 {
@@ -126,7 +126,7 @@ namespace PrineRix
             /// <summary>
             /// The creator of seal.
             /// </summary>
-            public string StrCreator
+            public string Creator
             {
                 get
                 {
@@ -140,7 +140,7 @@ namespace PrineRix
             /// <summary>
             /// File name.
             /// </summary>
-            public string StrFileName
+            public string FileName
             {
                 get
                 {
@@ -154,7 +154,7 @@ namespace PrineRix
             /// <summary>
             /// Create date.
             /// </summary>
-            public string StrCreateDate
+            public string CreateDate
             {
                 get { return this.strCreateDate; }
                 set { this.strCreateDate = value; }
@@ -163,59 +163,59 @@ namespace PrineRix
             /// <summary>
             /// Print times, initial value is 0.
             /// </summary>
-            public int StrPrintTimes
+            public int PrintTimes
             {
                 get
                 {
-                    return this.strPrintTimes;
+                    return this.nPrintTimes;
                 }
                 set
                 {
-                    this.strPrintTimes = value;
+                    this.nPrintTimes = value;
                 }
             }
             /// <summary>
             /// Open times, initial value is 0.
             /// </summary>
-            public int StrOpenTimes
+            public int OpenTimes
             {
                 get
                 {
-                    return this.strOpenTimes;
+                    return this.nOpenTimes;
                 }
                 set
                 {
-                    this.strOpenTimes = value;
+                    this.nOpenTimes = value;
                 }
             }
             /// <summary>
             /// Whether it could be revoked.
             /// 0-can not, 1-can
             /// </summary>
-            public int StrRevocationFlag
+            public int RevocationFlag
             {
                 get
                 {
-                    return this.strRevocationFlag;
+                    return this.nRevocationFlag;
                 }
                 set
                 {
-                    this.strRevocationFlag = value;
+                    this.nRevocationFlag = value;
                 }
             }
             /// <summary>
             /// Identify whether it revoked.
             /// 0-not to be revoked, 1-to be revoked.
             /// </summary>
-            public int StrIsRevocation
+            public int IsRevocation
             {
                 get
                 {
-                    return this.strIsRevocation;
+                    return this.nIsRevocation;
                 }
                 set
                 {
-                    this.strIsRevocation = value;
+                    this.nIsRevocation = value;
                 }
             }
 
@@ -1074,16 +1074,16 @@ namespace PrineRix
                 attrResps["ErrorCode"].Value = ErrorCode.errorInvalidMethod;
                 return DataProcess(resDoc.InnerXml);
             }
-            Doc doc1 = new Doc();
-            doc1.StrContentID = Request.Attributes["ContentID"].Value;
-            doc1.StrTemplateName = Request.Attributes["TemplateName"].Value;
-            doc1.StrCreator = Request.Attributes["Creator"].Value;
-            doc1.StrFileName = Request.Attributes["FileName"].Value;
-            doc1.StrCreateDate = Request.Attributes["CreateDate"].Value;
-            doc1.StrPrintTimes = int.Parse(Request.Attributes["PrintTimes"].Value);
-            doc1.StrOpenTimes = int.Parse(Request.Attributes["OpenTimes"].Value);
-            doc1.StrRevocationFlag = int.Parse(Request.Attributes["RevocationFlag"].Value);
-            doc1.StrIsRevocation = 0;
+            Doc docInfo = new Doc();
+            docInfo.ContentID = Request.Attributes["ContentID"].Value;
+            docInfo.TemplateName = Request.Attributes["TemplateName"].Value;
+            docInfo.Creator = Request.Attributes["Creator"].Value;
+            docInfo.FileName = Request.Attributes["FileName"].Value;
+            docInfo.CreateDate = Request.Attributes["CreateDate"].Value;
+            docInfo.PrintTimes = int.Parse(Request.Attributes["PrintTimes"].Value);
+            docInfo.OpenTimes = int.Parse(Request.Attributes["OpenTimes"].Value);
+            docInfo.RevocationFlag = int.Parse(Request.Attributes["RevocationFlag"].Value);
+            docInfo.IsRevocation = 0;
             using (SqlConnection conn = new SqlConnection(connStr))
             {
                 try
@@ -1092,15 +1092,15 @@ namespace PrineRix
                     string strRevokeUser = "insert into DocInfo (ContentID, TemplateName, Creator, FileName, CreateDate, PrintTimes, OpenTimes, RevocationFlag, IsRevocation) " +
                                            "values (@ContentID, @TemplateName, @Creator, @FileName, @CreateDate, @PrintTimes, @OpenTimes, @RevocationFlag, @IsRevocation)";
                     SqlCommand cmmRevokeUser = new SqlCommand(strRevokeUser, conn);
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@ContentID", doc1.StrContentID));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@TemplateName", doc1.StrTemplateName));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@Creator", doc1.StrCreator));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@FileName", doc1.StrFileName));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@CreateDate", doc1.StrCreateDate));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@PrintTimes", doc1.StrPrintTimes));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@OpenTimes", doc1.StrOpenTimes));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@RevocationFlag", doc1.StrRevocationFlag));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@IsRevocation", doc1.StrIsRevocation));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@ContentID", docInfo.ContentID));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@TemplateName", docInfo.TemplateName));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@Creator", docInfo.Creator));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@FileName", docInfo.FileName));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@CreateDate", docInfo.CreateDate));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@PrintTimes", docInfo.PrintTimes));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@OpenTimes", docInfo.OpenTimes));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@RevocationFlag", docInfo.RevocationFlag));
+                    cmmRevokeUser.Parameters.Add(new SqlParameter("@IsRevocation", docInfo.IsRevocation));
                     cmmRevokeUser.CommandTimeout = nTimeOut;
                     cmmRevokeUser.ExecuteNonQuery();
                     conn.Close();
