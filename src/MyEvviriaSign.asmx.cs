@@ -423,10 +423,10 @@ namespace PrineRix
                 try
                 {
                     conn.Open();
-                    string strRevokeUser = "update ConfigurationInfo set PrivateKey=NULL,PublicKey=NULL";
-                    SqlCommand cmmRevokeUser = new SqlCommand(strRevokeUser, conn);
-                    cmmRevokeUser.CommandTimeout = nTimeOut;
-                    cmmRevokeUser.ExecuteNonQuery();
+                    string strUpdateData = "update ConfigurationInfo set PrivateKey=NULL,PublicKey=NULL";
+                    SqlCommand cmmUpdateData = new SqlCommand(strUpdateData, conn);
+                    cmmUpdateData.CommandTimeout = nTimeOut;
+                    cmmUpdateData.ExecuteNonQuery();
                     conn.Close();
                     return true;
                 }
@@ -912,19 +912,19 @@ namespace PrineRix
                 try
                 {
                     conn.Open();
-                    string strRevokeUser = null;
+                    string strInsertLog = null;
                     if (bIP)
                     {
                         if (bIsPrintedAction)
                         {
                             if (bRange)
                             {
-                                strRevokeUser = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, PrintRange, Copies, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, PrintRange, Copies, Datetime, Result) " +
                                                "values (@User, @IP, @Action, @FileName, @PrinterName, @PrintRange, @Copies, @Datetime, @Result)";
                             }
                             else
                             {
-                                strRevokeUser = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, Copies, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, Copies, Datetime, Result) " +
                                                "values (@User, @IP, @Action, @FileName, @PrinterName, @Copies, @Datetime, @Result)";
                             }
                         }
@@ -932,12 +932,12 @@ namespace PrineRix
                         {
                             if (bRange)
                             {
-                                strRevokeUser = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, PrintRange, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, PrintRange, Datetime, Result) " +
                                                "values (@User, @IP, @Action, @FileName, @PrinterName, @PrintRange, @Datetime, @Result)";
                             }
                             else
                             {
-                                strRevokeUser = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], IP, Action, FileName, PrinterName, Datetime, Result) " +
                                                "values (@User, @IP, @Action, @FileName, @PrinterName, @Datetime, @Result)";
                             }
                         }
@@ -948,12 +948,12 @@ namespace PrineRix
                         {
                             if (bRange)
                             {
-                                strRevokeUser = "insert into LogInfo ([User], Action, FileName, PrinterName, PrintRange, Copies, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], Action, FileName, PrinterName, PrintRange, Copies, Datetime, Result) " +
                                                                "values (@User, @Action, @FileName, @PrinterName, @PrintRange, @Copies, @Datetime, @Result)";
                             }
                             else
                             {
-                                strRevokeUser = "insert into LogInfo ([User], Action, FileName, PrinterName, Copies, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], Action, FileName, PrinterName, Copies, Datetime, Result) " +
                                                                "values (@User, @Action, @FileName, @PrinterName, @Copies, @Datetime, @Result)";
                             }
                         }
@@ -961,37 +961,37 @@ namespace PrineRix
                         {
                             if (bRange)
                             {
-                                strRevokeUser = "insert into LogInfo ([User], Action, FileName, PrinterName, PrintRange, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], Action, FileName, PrinterName, PrintRange, Datetime, Result) " +
                                                                "values (@User, @Action, @FileName, @PrinterName, @PrintRange, @Datetime, @Result)";
                             }
                             else
                             {
-                                strRevokeUser = "insert into LogInfo ([User], Action, FileName, PrinterName, Datetime, Result) " +
+                                strInsertLog = "insert into LogInfo ([User], Action, FileName, PrinterName, Datetime, Result) " +
                                                                "values (@User, @Action, @FileName, @PrinterName, @Datetime, @Result)";
                             }
                         }
                     }
-                    SqlCommand cmmRevokeUser = new SqlCommand(strRevokeUser, conn);
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@User", strUser));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@Action", strAction));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@FileName", strFileName));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@PrinterName", strPrinter));
+                    SqlCommand cmmInsertLog = new SqlCommand(strInsertLog, conn);
+                    cmmInsertLog.Parameters.Add(new SqlParameter("@User", strUser));
+                    cmmInsertLog.Parameters.Add(new SqlParameter("@Action", strAction));
+                    cmmInsertLog.Parameters.Add(new SqlParameter("@FileName", strFileName));
+                    cmmInsertLog.Parameters.Add(new SqlParameter("@PrinterName", strPrinter));
                     if (bIsPrintedAction)
                     {
-                        cmmRevokeUser.Parameters.Add(new SqlParameter("@Copies", strCopys));
+                        cmmInsertLog.Parameters.Add(new SqlParameter("@Copies", strCopys));
                     }
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@Datetime", strTime));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@Result", strResult));
+                    cmmInsertLog.Parameters.Add(new SqlParameter("@Datetime", strTime));
+                    cmmInsertLog.Parameters.Add(new SqlParameter("@Result", strResult));
                     if (bIP)
                     {
-                        cmmRevokeUser.Parameters.Add(new SqlParameter("@IP", strIP));
+                        cmmInsertLog.Parameters.Add(new SqlParameter("@IP", strIP));
                     }
                     if (bRange)
                     {
-                        cmmRevokeUser.Parameters.Add(new SqlParameter("@PrintRange", strRange));
+                        cmmInsertLog.Parameters.Add(new SqlParameter("@PrintRange", strRange));
                     }
-                    cmmRevokeUser.CommandTimeout = nTimeOut;
-                    cmmRevokeUser.ExecuteNonQuery();
+                    cmmInsertLog.CommandTimeout = nTimeOut;
+                    cmmInsertLog.ExecuteNonQuery();
                     conn.Close();
                     strError = "success";
                     attrResps["Result"].Value = "1";
@@ -1089,20 +1089,20 @@ namespace PrineRix
                 try
                 {
                     conn.Open();
-                    string strRevokeUser = "insert into DocInfo (ContentID, TemplateName, Creator, FileName, CreateDate, PrintTimes, OpenTimes, RevocationFlag, IsRevocation) " +
+                    string strInsertDoc = "insert into DocInfo (ContentID, TemplateName, Creator, FileName, CreateDate, PrintTimes, OpenTimes, RevocationFlag, IsRevocation) " +
                                            "values (@ContentID, @TemplateName, @Creator, @FileName, @CreateDate, @PrintTimes, @OpenTimes, @RevocationFlag, @IsRevocation)";
-                    SqlCommand cmmRevokeUser = new SqlCommand(strRevokeUser, conn);
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@ContentID", docInfo.ContentID));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@TemplateName", docInfo.TemplateName));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@Creator", docInfo.Creator));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@FileName", docInfo.FileName));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@CreateDate", docInfo.CreateDate));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@PrintTimes", docInfo.PrintTimes));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@OpenTimes", docInfo.OpenTimes));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@RevocationFlag", docInfo.RevocationFlag));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@IsRevocation", docInfo.IsRevocation));
-                    cmmRevokeUser.CommandTimeout = nTimeOut;
-                    cmmRevokeUser.ExecuteNonQuery();
+                    SqlCommand cmmInsertDoc = new SqlCommand(strInsertDoc, conn);
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@ContentID", docInfo.ContentID));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@TemplateName", docInfo.TemplateName));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@Creator", docInfo.Creator));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@FileName", docInfo.FileName));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@CreateDate", docInfo.CreateDate));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@PrintTimes", docInfo.PrintTimes));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@OpenTimes", docInfo.OpenTimes));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@RevocationFlag", docInfo.RevocationFlag));
+                    cmmInsertDoc.Parameters.Add(new SqlParameter("@IsRevocation", docInfo.IsRevocation));
+                    cmmInsertDoc.CommandTimeout = nTimeOut;
+                    cmmInsertDoc.ExecuteNonQuery();
                     conn.Close();
                     strError = "success";
                     attrResps["Result"].Value = "1";
@@ -1302,12 +1302,12 @@ namespace PrineRix
                 try
                 {
                     conn.Open();
-                    string strRevokeUser = string.Format("update UserPrintTimes set PrintTimes=PrintTimes-1 where ContentID=@ContentID and UserEmail=@UserEmail");
-                    SqlCommand cmmRevokeUser = new SqlCommand(strRevokeUser, conn);
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@ContentID", strContentID));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@UserEmail", strEmail));
-                    cmmRevokeUser.CommandTimeout = nTimeOut;
-                    cmmRevokeUser.ExecuteNonQuery();
+                    string strUpdateData = string.Format("update UserPrintTimes set PrintTimes=PrintTimes-1 where ContentID=@ContentID and UserEmail=@UserEmail");
+                    SqlCommand cmmUpdateData = new SqlCommand(strUpdateData, conn);
+                    cmmUpdateData.Parameters.Add(new SqlParameter("@ContentID", strContentID));
+                    cmmUpdateData.Parameters.Add(new SqlParameter("@UserEmail", strEmail));
+                    cmmUpdateData.CommandTimeout = nTimeOut;
+                    cmmUpdateData.ExecuteNonQuery();
                     conn.Close();
                     strError = "success";
                     attrResps["ContentID"].Value = strContentID;
@@ -1404,12 +1404,12 @@ namespace PrineRix
                 try
                 {
                     conn.Open();
-                    string strRevokeUser = string.Format("update UserOpenTimes set OpenTimes=OpenTimes-1 where ContentID=@ContentID and UserEmail=@UserEmail");
-                    SqlCommand cmmRevokeUser = new SqlCommand(strRevokeUser, conn);
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@ContentID", strContentID));
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@UserEmail", strEmail));
-                    cmmRevokeUser.CommandTimeout = nTimeOut;
-                    cmmRevokeUser.ExecuteNonQuery();
+                    string strUpdateData = string.Format("update UserOpenTimes set OpenTimes=OpenTimes-1 where ContentID=@ContentID and UserEmail=@UserEmail");
+                    SqlCommand cmmUpdateData = new SqlCommand(strUpdateData, conn);
+                    cmmUpdateData.Parameters.Add(new SqlParameter("@ContentID", strContentID));
+                    cmmUpdateData.Parameters.Add(new SqlParameter("@UserEmail", strEmail));
+                    cmmUpdateData.CommandTimeout = nTimeOut;
+                    cmmUpdateData.ExecuteNonQuery();
                     conn.Close();
                     strError = "success";
                     attrResps["ContentID"].Value = strContentID;
@@ -2962,13 +2962,13 @@ namespace PrineRix
                 {
                     conn.Open();
                     string strRemoveUser = null;
-                    SqlCommand cmmRevokeUser = null;
+                    SqlCommand cmmRemoveUser = null;
                     strRemoveUser = "delete from RevocationUser where UserEmail=@UserEmail";
-                    cmmRevokeUser = new SqlCommand(strRemoveUser, conn);
-                    cmmRevokeUser.Parameters.Add(new SqlParameter("@UserEmail", strEmail));
-                    cmmRevokeUser.CommandTimeout = nTimeOut;
+                    cmmRemoveUser = new SqlCommand(strRemoveUser, conn);
+                    cmmRemoveUser.Parameters.Add(new SqlParameter("@UserEmail", strEmail));
+                    cmmRemoveUser.CommandTimeout = nTimeOut;
 
-                    cmmRevokeUser.ExecuteNonQuery();
+                    cmmRemoveUser.ExecuteNonQuery();
                     conn.Close();
                     strError = "success";
                     attrResps["Result"].Value = "1";
@@ -3205,31 +3205,31 @@ namespace PrineRix
                 try
                 {
                     conn.Open();
-                    string strLineName = null;
+                    string strColumnName = null;
                     string strSearchData = null;
                     if (string.Equals(strKey, "Revocation", StringComparison.OrdinalIgnoreCase))
                     {
-                        strLineName = "DynamicRevocation";
+                        strColumnName = "DynamicRevocation";
                         strSearchData = "select top 1 DynamicRevocation from ConfigurationInfo";
                     }
                     else if (string.Equals(strKey, "ExtenedPolicy", StringComparison.OrdinalIgnoreCase))
                     {
-                        strLineName = "ExtendedRights";
+                        strColumnName = "ExtendedRights";
                         strSearchData = "select top 1 ExtendedRights from ConfigurationInfo";
                     }
                     else if (string.Equals(strKey, "AuditLog", StringComparison.OrdinalIgnoreCase))
                     {
-                        strLineName = "Status";
+                        strColumnName = "Status";
                         strSearchData = "select top 1 Status from LogConfig";
                     }
                     else if (string.Equals(strKey, "PrinterSetting", StringComparison.OrdinalIgnoreCase))
                     {
-                        strLineName = "Status";
+                        strColumnName = "Status";
                         strSearchData = "select top 1 Status from PrinterInfo";
                     }
                     else if (string.Equals(strKey, "CustomWrapper", StringComparison.OrdinalIgnoreCase))
                     {
-                        strLineName = "Status";
+                        strColumnName = "Status";
                         strSearchData = "select top 1 Status from CustomWrapper";
                     }
                     SqlCommand cmmSearchData = new SqlCommand(strSearchData, conn);
@@ -3239,7 +3239,7 @@ namespace PrineRix
                     if (drData.Read())
                     {
                         attrResps["Key"].Value = strKey;
-                        attrResps["Status"].Value = drData[strLineName].ToString();
+                        attrResps["Status"].Value = drData[strColumnName].ToString();
                         attrResps["Result"].Value = "1";
                         attrResps["ErrorDes"].Value = "success";
                         attrResps["ErrorCode"].Value = "0";
