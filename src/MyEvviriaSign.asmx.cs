@@ -259,7 +259,6 @@ namespace PrineRix
         /// <returns>the encrypted data</returns>
         private byte[] AESEncrypt(byte[] inData)
         {
-            byte[] data = inData;
             byte[] bKey = System.Text.Encoding.UTF8.GetBytes(password.PadRight(24));   // The length must be 24
 
             // The initialization vector
@@ -272,7 +271,7 @@ namespace PrineRix
             using (MemoryStream ms = new MemoryStream())
             {
                 CryptoStream CS = new CryptoStream(ms, aesalg.CreateEncryptor(), CryptoStreamMode.Write);
-                CS.Write(data, 0, data.Length);
+                CS.Write(inData, 0, inData.Length);
                 CS.FlushFinalBlock();
                 CS.Close();
                 byte[] rgbEncrypted = ms.ToArray();
@@ -287,7 +286,6 @@ namespace PrineRix
         /// <returns>the decrypted data</returns>
         private byte[] AESDecrypt(byte[] inData)
         {
-            byte[] data = inData;
             byte[] bKey = System.Text.Encoding.UTF8.GetBytes(password.PadRight(24));
 
             // The initialization vector
@@ -296,8 +294,8 @@ namespace PrineRix
             aesalg.Key = bKey;
             aesalg.IV = bIV;
             aesalg.Padding = PaddingMode.Zeros;
-            byte[] fromEncrypt = new byte[data.Length];
-            MemoryStream msDecrypt = new MemoryStream(data);
+            byte[] fromEncrypt = new byte[inData.Length];
+            MemoryStream msDecrypt = new MemoryStream(inData);
             CryptoStream CSDecrypt = new CryptoStream(msDecrypt, aesalg.CreateDecryptor(), CryptoStreamMode.Read);
             CSDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
             CSDecrypt.Close();
@@ -2218,7 +2216,7 @@ namespace PrineRix
 
                     XmlAttribute countInfo = resDoc.CreateAttribute("Count");
                     countInfo.Value = nDocInfoCount.ToString();
-                    attrResps.InsertAfter(countInfo, attrResps[1]);
+                    attrResps.InsertAfter(countInfo, attrResps["Result"]);
 
                     strError = "success";
                     attrResps["Result"].Value = "1";
@@ -2388,8 +2386,8 @@ namespace PrineRix
 
                     conn.Close();
                     strError = "success";
-                    attrResps[1].Value = "1";
-                    attrResps[2].Value = strError;
+                    attrResps["Result"].Value = "1";
+                    attrResps["ErrorDes"].Value = strError;
                     attrResps["ErrorCode"].Value = "0";
                     return DataProcess(resDoc.InnerXml);
                 }
@@ -2597,7 +2595,7 @@ namespace PrineRix
                     conn.Close();
                     XmlAttribute countInfo = resDoc.CreateAttribute("Count");
                     countInfo.Value = nUserInfoCount.ToString();
-                    attrResps.InsertAfter(countInfo, attrResps[1]);
+                    attrResps.InsertAfter(countInfo, attrResps["Result"]);
 
                     strError = "success";
                     attrResps["Result"].Value = "1";
@@ -2724,8 +2722,8 @@ namespace PrineRix
 
                     conn.Close();
                     strError = "success";
-                    attrResps[1].Value = "1";
-                    attrResps[2].Value = strError;
+                    attrResps["Result"].Value = "1";
+                    attrResps["ErrorDes"].Value = strError;
                     attrResps["ErrorCode"].Value = "0";
                     return DataProcess(resDoc.InnerXml);
                 }
@@ -2772,15 +2770,15 @@ namespace PrineRix
                     for (int i = 0; i < membersCol.Count; i++)
                     {
                         string propString = membersCol[i].ToString();
-                        string[] pros = propString.Split(new string[] { "CN=", "," }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] dnParts = propString.Split(new string[] { "CN=", "," }, StringSplitOptions.RemoveEmptyEntries);
                         //Create a new searcher
-                        DirectorySearcher temp = new DirectorySearcher(new DirectoryEntry());
+                        DirectorySearcher userSearcher = new DirectorySearcher(new DirectoryEntry());
                         //Specify the name to look for
-                        temp.Filter = string.Format("(&(objectClass=user)(cn={0}))", pros[0]);
+                        userSearcher.Filter = string.Format("(&(objectClass=user)(cn={0}))", dnParts[0]);
                         //Specify the properties to extract
-                        temp.PropertiesToLoad.Add("mail");
+                        userSearcher.PropertiesToLoad.Add("mail");
                         //Execute the search
-                        SearchResult result = temp.FindOne();
+                        SearchResult result = userSearcher.FindOne();
                         //A member that is no user, or has no mail, has no address to revoke
                         if (result == null || !result.Properties.Contains("mail"))
                             continue;
